@@ -1,0 +1,9 @@
+namespace RallaVik
+{
+    public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+        public Resource()
+        {
+        }
+    }
+}
