@@ -1,0 +1,1 @@
+RallaVik.Server.BranchServer.Create(args).Run();
