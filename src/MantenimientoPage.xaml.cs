@@ -39,7 +39,7 @@ public partial class MantenimientoPage : ContentPage
     {
         // Empty or whitespace text is parsed as "0", so clearing the field saves 0. Negative
         // values are rejected.
-        if (!double.TryParse(EntryDefaultMonto.Text?.Trim() ?? "0", out double nuevoMonto) || nuevoMonto < 0)
+        if (!double.TryParse(string.IsNullOrWhiteSpace(EntryDefaultMonto.Text) ? "0" : EntryDefaultMonto.Text.Trim(), out double nuevoMonto) || nuevoMonto < 0)
         {
             await DisplayAlert("⚠️ Error", "Ingresa un monto numérico válido mayor o igual a 0.", "OK");
             return;

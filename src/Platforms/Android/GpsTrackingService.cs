@@ -30,8 +30,8 @@ namespace RallaVik.Platforms.Android
         public override IBinder? OnBind(Intent? intent) => null;
 
         /// <summary>
-        /// Each start command adds a new wake lock and timer without disposing the earlier ones;
-        /// OnDestroy only releases the last pair.
+        /// A repeated start command (the screen opening again, a resumed session) releases the
+        /// earlier wake lock and timer before making new ones.
         /// </summary>
         public override StartCommandResult OnStartCommand(Intent? intent, StartCommandFlags flags, int startId)
         {
@@ -47,6 +47,12 @@ namespace RallaVik.Platforms.Android
             else
             {
                 StartForeground(NotificationId, notification);
+            }
+
+            _timer?.Dispose();
+            if (_wakeLock != null && _wakeLock.IsHeld)
+            {
+                _wakeLock.Release();
             }
 
             // Wake lock para evitar sueño del procesador
@@ -170,10 +176,10 @@ namespace RallaVik.Platforms.Android
                             Longitud = (decimal)location.Longitude
                         };
 
-                        // The response status is ignored, so the success log is written even when
-                        // the server rejects the post.
-                        await client.PostAsJsonAsync(url, payload);
-                        System.Console.WriteLine($"[ForegroundService] Coordenadas enviadas con éxito: {location.Latitude}, {location.Longitude}");
+                        // The success log is written only when the server accepts the post.
+                        var response = await client.PostAsJsonAsync(url, payload);
+                        if (response.IsSuccessStatusCode)
+                            System.Console.WriteLine($"[ForegroundService] Coordenadas enviadas con éxito: {location.Latitude}, {location.Longitude}");
                     }
                 }
             }
