@@ -223,7 +223,7 @@ sealed class Dialogs
 
     public Task<bool> Alert(Page page, AlertArguments args)
     {
-        var result = new TaskCompletionSource<bool>();
+        var result = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         Open($"💬 {args.Title}: {args.Message} {Buttons(args.Accept, args.Cancel)}", (command, text) => command switch
         {
             "yes" when args.Accept != null => result.TrySetResult(true),
@@ -236,7 +236,7 @@ sealed class Dialogs
 
     public Task<string> ActionSheet(Page page, ActionSheetArguments args)
     {
-        var result = new TaskCompletionSource<string>();
+        var result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var options = args.Buttons.Append(args.Destruction).Append(args.Cancel).Where(b => b != null).ToList();
         Open($"📋 {args.Title}: {Buttons(options.ToArray())}", (command, text) =>
             command == "choose" && options.Contains(text) && result.TrySetResult(text!));
@@ -245,7 +245,7 @@ sealed class Dialogs
 
     public Task<string> Prompt(Page page, PromptArguments args)
     {
-        var result = new TaskCompletionSource<string>();
+        var result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         Open($"✏️ {args.Title}: {args.Message} «{args.InitialValue}» {Buttons(args.Accept, args.Cancel)}", (command, text) => command switch
         {
             "answer" => result.TrySetResult(text ?? ""),

@@ -84,6 +84,8 @@ public sealed class Phone : IDisposable
         Settle();
         try
         {
+            if (dialogs.Shown != null && verb is "type" or "click" or "pick" or "refresh" or "tab" or "back")
+                throw new InvalidOperationException("Hay un diálogo abierto: respóndelo primero");
             switch (verb)
             {
                 case "type": Ui.Invoke(() => Find<InputView>(arg).Text = rest); break;
