@@ -17,12 +17,16 @@ namespace Android.App
 {
     public class Application : ContextWrapper
     {
-        /// <summary>A new application is a new process: no activity or service of an earlier one runs.</summary>
+        /// <summary>
+        /// A new application is a new process: no activity or service of an earlier one runs. The
+        /// stand-in keeps no install state, so runtime permissions are asked again.
+        /// </summary>
         public Application(IntPtr handle, JniHandleOwnership ownership)
         {
             Context = this;
             Activity.Current = null;
             RunningServices.Clear();
+            AndroidX.Core.App.ActivityCompat.Granted.Clear();
         }
 
         public static Context Context { get; private set; } = null!;

@@ -82,6 +82,7 @@ public sealed class Phone : IDisposable
         string verb = parts[0], arg = parts.Length > 1 ? parts[1] : "", rest = parts.Length > 2 ? parts[2] : "";
         string all = command.Trim().Substring(verb.Length).Trim();
         Settle();
+        Ui.Invoke(Page);
         try
         {
             if (dialogs.Shown != null && verb is "type" or "click" or "pick" or "refresh" or "tab" or "back")
@@ -211,21 +212,24 @@ public sealed class Phone : IDisposable
             text.Append(output);
             output.Clear();
         }
-        Ui.Invoke(() =>
+        return text.Append(Ui.Invoke(Page)).ToString();
+    }
+
+    /// <summary>The page on screen and its open dialog; it numbers the elements that commands name.</summary>
+    string Page()
+    {
+        numbered.Clear();
+        var text = new StringBuilder();
+        var lines = new List<string>();
+        if (shown != null)
         {
-            numbered.Clear();
-            var lines = new List<string>();
-            if (shown != null)
-            {
-                text.AppendLine($"══ {shown.Title} ══");
-                if (Window().Page is Shell shell)
-                    text.AppendLine("Pestañas: " + string.Join(" | ", shell.Items.SelectMany(i => i.Items).Select(s => s == shell.CurrentItem?.CurrentItem ? $"<{s.Title}>" : s.Title)));
-                Draw(shown, "", lines);
-            }
-            foreach (var line in lines) text.AppendLine(line);
-            if (dialogs.Shown != null) text.AppendLine(dialogs.Shown);
-            return 0;
-        });
+            text.AppendLine($"══ {shown.Title} ══");
+            if (Window().Page is Shell shell)
+                text.AppendLine("Pestañas: " + string.Join(" | ", shell.Items.SelectMany(i => i.Items).Select(s => s == shell.CurrentItem?.CurrentItem ? $"<{s.Title}>" : s.Title)));
+            Draw(shown, "", lines);
+        }
+        foreach (var line in lines) text.AppendLine(line);
+        if (dialogs.Shown != null) text.AppendLine(dialogs.Shown);
         return text.ToString();
     }
 
