@@ -63,7 +63,7 @@ namespace Android.App
         public void StopForeground(bool removeNotification) => DeviceOutput.Show("📌 Notificación fija retirada");
     }
 
-    public enum StartCommandResult { NotSticky = 2, Sticky = 1 }
+    public enum StartCommandResult { Sticky = 1 }
 
     [Flags]
     public enum StartCommandFlags { None = 0 }
