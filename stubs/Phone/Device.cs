@@ -46,6 +46,8 @@ sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider
         return true;
     }
 
+    public void Invoke(Action action) => Invoke(() => { action(); return 0; });
+
     public T Invoke<T>(Func<T> func)
     {
         var done = new TaskCompletionSource<T>();
@@ -219,52 +221,57 @@ sealed class Services(IServiceProvider app, Dialogs dialogs) : IKeyedServiceProv
 sealed class Dialogs
 {
     public string? Shown { get; private set; }
-    Func<string, string?, bool>? answer;
+    Func<string, string?, Action?>? answer;
 
     public Task<bool> Alert(Page page, AlertArguments args)
     {
-        var result = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var result = new TaskCompletionSource<bool>();
         Open($"💬 {args.Title}: {args.Message} {Buttons(args.Accept, args.Cancel)}", (command, text) => command switch
         {
-            "yes" when args.Accept != null => result.TrySetResult(true),
-            "no" or "ok" => result.TrySetResult(false),
-            "ok" or "yes" => result.TrySetResult(args.Accept != null),
-            _ => false
+            "yes" when args.Accept != null => () => result.SetResult(true),
+            "no" or "ok" => () => result.SetResult(false),
+            _ => null
         });
         return result.Task;
     }
 
     public Task<string> ActionSheet(Page page, ActionSheetArguments args)
     {
-        var result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var result = new TaskCompletionSource<string>();
         var options = args.Buttons.Append(args.Destruction).Append(args.Cancel).Where(b => b != null).ToList();
         Open($"📋 {args.Title}: {Buttons(options.ToArray())}", (command, text) =>
-            command == "choose" && options.Contains(text) && result.TrySetResult(text!));
+            command == "choose" && options.Contains(text) ? () => result.SetResult(text!) : null);
         return result.Task;
     }
 
     public Task<string> Prompt(Page page, PromptArguments args)
     {
-        var result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var result = new TaskCompletionSource<string>();
         Open($"✏️ {args.Title}: {args.Message} «{args.InitialValue}» {Buttons(args.Accept, args.Cancel)}", (command, text) => command switch
         {
-            "answer" => result.TrySetResult(text ?? ""),
-            "cancel" => result.TrySetResult(null!),
-            _ => false
+            "answer" => () => result.SetResult(text ?? ""),
+            "cancel" => () => result.SetResult(null!),
+            _ => null
         });
         return result.Task;
     }
 
-    /// <summary>Closes the dialog with this answer; false when the dialog takes no such answer.</summary>
-    public bool Answer(string command, string? text)
+    /// <summary>
+    /// Closes the dialog with this answer and returns what hands the answer to the app; null when
+    /// the dialog takes no such answer.
+    /// </summary>
+    public Action? Answer(string command, string? text)
     {
-        if (answer == null || !answer(command, text)) return false;
-        Shown = null;
-        answer = null;
-        return true;
+        var reply = answer?.Invoke(command, text);
+        if (reply != null)
+        {
+            Shown = null;
+            answer = null;
+        }
+        return reply;
     }
 
-    void Open(string text, Func<string, string?, bool> close)
+    void Open(string text, Func<string, string?, Action?> close)
     {
         Shown = text;
         answer = close;

@@ -90,7 +90,7 @@ public sealed class Phone : IDisposable
             switch (verb)
             {
                 case "type": Ui.Invoke(() => Find<InputView>(arg).Text = rest); break;
-                case "click": Ui.Invoke(() => { ((IButtonController)Find<Button>(all)).SendClicked(); return 0; }); break;
+                case "click": Ui.Invoke(() => ((IButtonController)Find<Button>(all)).SendClicked()); break;
                 case "pick":
                     Ui.Invoke(() =>
                     {
@@ -100,11 +100,13 @@ public sealed class Phone : IDisposable
                     });
                     break;
                 case "refresh": Ui.Invoke(() => Descendants(shown!).OfType<RefreshView>().First().IsRefreshing = true); break;
-                case "tab": Ui.Invoke(() => { SelectTab(all); return 0; }); break;
+                case "tab": Ui.Invoke(() => SelectTab(all)); break;
                 case "back": Ui.Invoke(() => Window().Page!.SendBackButtonPressed()); break;
                 case "ok" or "yes" or "no" or "cancel" or "answer" or "choose":
-                    if (!Ui.Invoke(() => dialogs.Answer(verb, all)))
-                        Show($"⚠️ El diálogo no acepta '{command}'");
+                    // The app gets the answer as a step of the main thread, which Settle then waits for.
+                    var reply = Ui.Invoke(() => dialogs.Answer(verb, all));
+                    if (reply == null) Show($"⚠️ El diálogo no acepta '{command}'");
+                    else Ui.Dispatch(reply);
                     break;
                 case "gps": gps.Fix = new Location(double.Parse(arg, CultureInfo.InvariantCulture), double.Parse(rest, CultureInfo.InvariantCulture)); break;
                 case "offline" or "online": Net.Offline = verb == "offline"; break;
@@ -115,7 +117,6 @@ public sealed class Phone : IDisposable
                         // The user comes back from the app that shared: the page on screen appears again.
                         shown?.SendDisappearing();
                         shown?.SendAppearing();
-                        return 0;
                     });
                     break;
                 case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(arg, CultureInfo.InvariantCulture))); break;
@@ -292,7 +293,10 @@ public sealed class Phone : IDisposable
     /// <summary>Powers the phone off: the app's services stop.</summary>
     public void Dispose()
     {
-        Ui.Invoke(() => AppTypes<Service>().Count(service => app.StopService(new Intent(app, service))));
+        Ui.Invoke(() =>
+        {
+            foreach (var service in AppTypes<Service>()) app.StopService(new Intent(app, service));
+        });
         Settle();
     }
 }
