@@ -133,8 +133,9 @@ public sealed class Phone : IDisposable
     }
 
     /// <summary>
-    /// Waits until the app has settled: nothing queued on the main thread and no HTTP request in
-    /// flight for a while. A page that comes on screen gets its handler and appears.
+    /// Waits until the app has settled: nothing queued on the main thread, no HTTP request in
+    /// flight and no spinner running on the page unless a dialog waits, for a while. A page that
+    /// comes on screen gets its handler and appears.
     /// </summary>
     void Settle()
     {
@@ -144,7 +145,8 @@ public sealed class Phone : IDisposable
         {
             Thread.Sleep(20);
             if (!Ui.Idle || !Http.Idle) quietSince = DateTime.UtcNow;
-            else if (Ui.Invoke(ShowCurrentPage)) quietSince = DateTime.UtcNow;
+            else if (Ui.Invoke(() => ShowCurrentPage() || dialogs.Shown == null && shown != null && Descendants(shown).OfType<ActivityIndicator>().Any(a => a.IsRunning)))
+                quietSince = DateTime.UtcNow;
             else if (DateTime.UtcNow - quietSince > TimeSpan.FromMilliseconds(400)) return;
         }
     }
