@@ -32,7 +32,11 @@ namespace RallaVik.Utilities
         /// </summary>
         private static readonly object FileLock = new object();
 
-        public static List<QueuedDelivery> GetQueue()
+        /// <summary>
+        /// An unreadable file reads as an empty queue; Enqueue and RemoveFromQueue ask for the
+        /// error instead, so they never overwrite a file they could not read.
+        /// </summary>
+        public static List<QueuedDelivery> GetQueue(bool throwOnError = false)
         {
             lock (FileLock)
             {
@@ -48,6 +52,7 @@ namespace RallaVik.Utilities
                 catch (Exception ex)
                 {
                     Console.WriteLine($"⚠️ Error reading offline queue: {ex.Message}");
+                    if (throwOnError) throw;
                     return new List<QueuedDelivery>();
                 }
             }
@@ -59,7 +64,17 @@ namespace RallaVik.Utilities
             {
                 try
                 {
-                    var queue = GetQueue();
+                    List<QueuedDelivery> queue;
+                    try
+                    {
+                        queue = GetQueue(throwOnError: true);
+                    }
+                    catch (Exception)
+                    {
+                        // An unreadable file is kept aside with its deliveries, and a new queue starts.
+                        File.Move(QueueFilePath, $"{QueueFilePath}.{DateTime.Now:yyyyMMddHHmmss}.unreadable");
+                        queue = new List<QueuedDelivery>();
+                    }
                     // An entry with the same Id and Tipo is kept as queued; the later observations
                     // and amount are dropped.
                     if (queue.Exists(q => q.Id == id && q.Tipo == tipo))
@@ -93,7 +108,7 @@ namespace RallaVik.Utilities
             {
                 try
                 {
-                    var queue = GetQueue();
+                    var queue = GetQueue(throwOnError: true);
                     // Removes every match; if nothing matches, the file is rewritten unchanged.
                     queue.RemoveAll(q => q.Id == id && q.Tipo == tipo);
                     

@@ -114,6 +114,13 @@ public class RuleTests
         Assert.Empty((await branch.Get("/api/mensajerosapi/pedidos?vend_code=" + ana)).EnumerateArray());
         OfflineQueueHelper.RemoveFromQueue(cancelado.ToString(), "MANUAL");
         Assert.Empty(OfflineQueueHelper.GetQueue());
+
+        // A file cut short by an interrupted write is kept aside, not overwritten by the next delivery.
+        var file = Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "pending_deliveries.json");
+        File.WriteAllText(file, "[{\"Id\":\"7\",\"Ti");
+        OfflineQueueHelper.Enqueue("8", "MANUAL", "", 10);
+        Assert.Equal("[{\"Id\":\"7\",\"Ti", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(file)!, "*.unreadable"))));
+        Assert.Equal("8", Assert.Single(OfflineQueueHelper.GetQueue()).Id);
     }
 
     [Fact]
