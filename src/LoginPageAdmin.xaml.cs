@@ -73,9 +73,11 @@ public partial class LoginPageAdmin : ContentPage
 
             // Validar conectividad contra la sucursal
             bool isSuccess = false;
+            bool certificadoRechazado = false;
             try
             {
-                using var client = new HttpClient();
+                // Mismo veredicto que la validación por defecto; solo anota si el certificado fue rechazado
+                using var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, errors) => !(certificadoRechazado = errors != System.Net.Security.SslPolicyErrors.None) });
                 client.Timeout = TimeSpan.FromSeconds(5);
                 string testUrl = $"{baseUrl}/api/mensajerosapi/list";
                 try
@@ -83,9 +85,10 @@ public partial class LoginPageAdmin : ContentPage
                     var resp = await client.GetAsync(testUrl);
                     if (resp.IsSuccessStatusCode) isSuccess = true;
                 }
-                catch (Exception) when (scheme == "https")
+                catch (Exception ex) when (scheme == "https" && !certificadoRechazado && ex is not TaskCanceledException)
                 {
-                    // Fallback a HTTP si HTTPS falla
+                    // Fallback a HTTP solo si la sucursal no ofrece HTTPS; un certificado rechazado
+                    // o un tiempo agotado no bajan a HTTP
                     scheme = "http";
                     baseUrl = scheme + "://" + serverHost;
                     testUrl = $"{baseUrl}/api/mensajerosapi/list";
