@@ -149,7 +149,7 @@ public partial class RegistroManualPage : ContentPage
             if (telefonoMatch.Success)
             {
                 // Limpiar caracteres especiales
-                EntryTelefono.Text = telefonoMatch.Value.Replace(" ", "").Replace("-", "");
+                EntryTelefono.Text = Regex.Replace(telefonoMatch.Value, @"[- .\s]", "");
             }
 
             // B) Buscar URL de Google Maps
