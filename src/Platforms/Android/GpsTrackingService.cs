@@ -176,10 +176,13 @@ namespace RallaVik.Platforms.Android
                             Longitud = (decimal)location.Longitude
                         };
 
-                        // The success log is written only when the server accepts the post.
+                        // The success log is written only when the server accepts the post; a
+                        // rejection is logged with its status.
                         var response = await client.PostAsJsonAsync(url, payload);
                         if (response.IsSuccessStatusCode)
                             System.Console.WriteLine($"[ForegroundService] Coordenadas enviadas con éxito: {location.Latitude}, {location.Longitude}");
+                        else
+                            System.Console.WriteLine($"[ForegroundService] El servidor rechazó las coordenadas (HTTP {response.StatusCode})");
                     }
                 }
             }
