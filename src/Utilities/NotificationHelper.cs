@@ -35,7 +35,7 @@ namespace RallaVik.Utilities
                     mediaPlayer.SetDataSource(fd.FileDescriptor, fd.StartOffset, fd.Length);
                     
                     // Configurar atributos de audio como sonido de notificación
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+                    if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
                     {
                         var aa = new Android.Media.AudioAttributes.Builder()
                             .SetUsage(Android.Media.AudioUsageKind.Notification)
@@ -77,7 +77,7 @@ namespace RallaVik.Utilities
 
                 // Crear canal de notificaciones para Android 8.0+
                 var notificationManager = (global::Android.App.NotificationManager?)context.GetSystemService(global::Android.Content.Context.NotificationService);
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
                 {
                     // Once a channel exists, Android keeps its first importance and sound, so
                     // later changes here may not reach devices that already created it.
@@ -145,7 +145,7 @@ namespace RallaVik.Utilities
             {
                 // Runtime permission for posting notifications only exists from API 33; older
                 // versions grant it when the app is installed.
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 33)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Tiramisu)
                 {
                     var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
                     if (activity != null)

@@ -10,7 +10,7 @@ namespace Android.OS
         }
     }
 
-    public enum BuildVersionCodes { UpsideDownCake = 34 }
+    public enum BuildVersionCodes { O = 26, Q = 29, Tiramisu = 33, UpsideDownCake = 34 }
 
     public class Bundle
     {

@@ -40,7 +40,7 @@ namespace RallaVik.Platforms.Android
 
             // The three-argument StartForeground overload with a service type exists only from API
             // 29.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 29)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Q)
             {
                 StartForeground(NotificationId, notification, ForegroundService.TypeLocation);
             }
@@ -84,7 +84,7 @@ namespace RallaVik.Platforms.Android
         {
             // Notification channels exist only from API 26; older versions use the builder without
             // a channel.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 var channelName = "Rastreo de Mensajeros";
                 var channelDesc = "Mantiene el rastreo de ubicación activo para las entregas.";
@@ -113,7 +113,7 @@ namespace RallaVik.Platforms.Android
             );
 
             Notification.Builder builder;
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 builder = new Notification.Builder(this, ChannelId);
             }
