@@ -253,12 +253,12 @@ public partial class RegistroManualPage : ContentPage
         // total.
         if (pago == "Efectivo" && llevaCambio == "SI")
         {
-            if (string.IsNullOrEmpty(vueltoDeStr) || !decimal.TryParse(vueltoDeStr, out decimal vfDe))
+            if (string.IsNullOrEmpty(vueltoDeStr) || !decimal.TryParse(vueltoDeStr, out decimal vueltoDeValor))
             {
                 await DisplayAlert("Cambio Inválido", "Por favor ingresa la cantidad con la que paga el cliente.", "OK");
                 return;
             }
-            vueltoDe = vfDe;
+            vueltoDe = vueltoDeValor;
         }
 
         // Mostrar cargando

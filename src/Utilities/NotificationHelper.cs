@@ -37,11 +37,11 @@ namespace RallaVik.Utilities
                     // Configurar atributos de audio como sonido de notificación
                     if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
                     {
-                        var aa = new Android.Media.AudioAttributes.Builder()
+                        var audioAttributes = new Android.Media.AudioAttributes.Builder()
                             .SetUsage(Android.Media.AudioUsageKind.Notification)
                             .SetContentType(Android.Media.AudioContentType.Sonification)
                             .Build();
-                        mediaPlayer.SetAudioAttributes(aa);
+                        mediaPlayer.SetAudioAttributes(audioAttributes);
                     }
                     else
                     {

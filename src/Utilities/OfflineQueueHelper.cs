@@ -126,7 +126,7 @@ namespace RallaVik.Utilities
         /// Intenta sincronizar la cola pendiente con el servidor de forma silenciosa y transparente.
         /// Retorna true si se sincronizó al menos una entrega o la cola ya estaba vacía.
         /// </summary>
-        public static async System.Threading.Tasks.Task<bool> SincronizarColaAsync(string serverIp)
+        public static async System.Threading.Tasks.Task<bool> SincronizarColaAsync(string serverBaseUrl)
         {
             // Without internet it returns false without reading the queue, so callers can't tell
             // this from a failed send.
@@ -142,7 +142,7 @@ namespace RallaVik.Utilities
 
             using var client = new System.Net.Http.HttpClient();
             client.Timeout = TimeSpan.FromSeconds(10);
-            var url = $"{serverIp}/api/mensajerosapi/entregar";
+            var url = $"{serverBaseUrl}/api/mensajerosapi/entregar";
 
             // Intentar entregar cada elemento en cola
             foreach (var item in new List<QueuedDelivery>(queue))

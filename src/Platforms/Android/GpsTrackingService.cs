@@ -157,18 +157,18 @@ namespace RallaVik.Platforms.Android
 
                 if (location != null)
                 {
-                    string serverIp = Preferences.Default.Get("MensajeroBaseUrl", "");
+                    string serverBaseUrl = Preferences.Default.Get("MensajeroBaseUrl", "");
                     string vendCodeStr = Preferences.Default.Get("MensajeroVendCode", "");
 
                     // The base URL and the numeric courier code are both required; a non-numeric
                     // code skips reporting.
-                    if (!string.IsNullOrEmpty(serverIp) && int.TryParse(vendCodeStr, out int vendCode))
+                    if (!string.IsNullOrEmpty(serverBaseUrl) && int.TryParse(vendCodeStr, out int vendCode))
                     {
                         // 2. Reportar al endpoint actualizar-gps de la central
                         using var client = new System.Net.Http.HttpClient();
                         client.Timeout = TimeSpan.FromSeconds(10);
 
-                        string url = $"{serverIp}/api/mensajerosapi/actualizar-gps";
+                        string url = $"{serverBaseUrl}/api/mensajerosapi/actualizar-gps";
                         var payload = new
                         {
                             MensajeroId = vendCode,
@@ -194,20 +194,20 @@ namespace RallaVik.Platforms.Android
             // 3. Consultar pedidos activos y disparar notificaciones nativas de Android
             try
             {
-                string serverIp = Preferences.Default.Get("MensajeroBaseUrl", "");
+                string serverBaseUrl = Preferences.Default.Get("MensajeroBaseUrl", "");
                 string vendCodeStr = Preferences.Default.Get("MensajeroVendCode", "");
 
-                if (!string.IsNullOrEmpty(serverIp) && int.TryParse(vendCodeStr, out int vendCode))
+                if (!string.IsNullOrEmpty(serverBaseUrl) && int.TryParse(vendCodeStr, out int vendCode))
                 {
-                    using var viewClient = new System.Net.Http.HttpClient();
-                    viewClient.Timeout = TimeSpan.FromSeconds(10);
+                    using var pedidosClient = new System.Net.Http.HttpClient();
+                    pedidosClient.Timeout = TimeSpan.FromSeconds(10);
 
-                    string pedidosUrl = $"{serverIp}/api/mensajerosapi/pedidos?vend_code={vendCode}";
-                    var viewResponse = await viewClient.GetAsync(pedidosUrl);
+                    string pedidosUrl = $"{serverBaseUrl}/api/mensajerosapi/pedidos?vend_code={vendCode}";
+                    var pedidosResponse = await pedidosClient.GetAsync(pedidosUrl);
 
-                    if (viewResponse.IsSuccessStatusCode)
+                    if (pedidosResponse.IsSuccessStatusCode)
                     {
-                        var activos = await viewResponse.Content.ReadFromJsonAsync<List<DomicilioMensajeroModel>>();
+                        var activos = await pedidosResponse.Content.ReadFromJsonAsync<List<DomicilioMensajeroModel>>();
                         if (activos != null)
                         {
                             bool hasNew = false;
@@ -269,10 +269,10 @@ namespace RallaVik.Platforms.Android
             // 4. Intentar sincronizar cola offline pendiente en segundo plano
             try
             {
-                string serverIp = Preferences.Default.Get("MensajeroBaseUrl", "");
-                if (!string.IsNullOrEmpty(serverIp))
+                string serverBaseUrl = Preferences.Default.Get("MensajeroBaseUrl", "");
+                if (!string.IsNullOrEmpty(serverBaseUrl))
                 {
-                    await OfflineQueueHelper.SincronizarColaAsync(serverIp);
+                    await OfflineQueueHelper.SincronizarColaAsync(serverBaseUrl);
                 }
             }
             catch (System.Exception ex)
