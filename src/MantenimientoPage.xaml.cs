@@ -94,12 +94,11 @@ public partial class MantenimientoPage : ContentPage
 
             for (int i = 0; i < servers.Length; i++)
             {
-                string url = servers[i];
+                string baseUrl = servers[i];
                 // Tags pair with servers by position. Servers beyond the tag list fall back to a
                 // generic label, which only appears in log messages.
                 string tag = i < tags.Length ? tags[i] : "Sucursal";
 
-                string baseUrl = url;
                 string endpoint = baseUrl + "/api/domiciliosapi/resumen-entregados-dias";
                 
                 tasks.Add(ObtenerResumenDeServidorAsync(client, endpoint, tag));

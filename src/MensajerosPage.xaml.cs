@@ -120,7 +120,7 @@ public partial class MensajerosPage : ContentPage
         }
         catch (Exception ex)
         {
-            Console.WriteLine($"⚠\uFE0F Error cargando mensajeros de {tag} ({originUrl}): {ex.Message}");
+            Console.WriteLine($"⚠️ Error cargando mensajeros de {tag} ({originUrl}): {ex.Message}");
             return null;
         }
     }

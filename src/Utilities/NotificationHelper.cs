@@ -2,7 +2,6 @@ using AndroidX.Core.App;
 using AndroidX.Core.Content;
 using System;
 using System.Collections.Generic;
-using RallaVik.Utilities;
 
 namespace RallaVik.Utilities
 {
